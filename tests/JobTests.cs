@@ -1,0 +1,140 @@
+using System.Diagnostics;
+using Xunit;
+
+// Starts the pack servers' stand-in (stubs/serve.sh) once for all the tests.
+public sealed class Servers : IDisposable {
+  public const string Url = "http://127.0.0.1:18931", Version = "5";
+  public static readonly string Repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+  public readonly string Dir = Directory.CreateTempSubdirectory("tormenix-packs").FullName;
+  readonly Process nginx;
+
+  public Servers() {
+    nginx = Process.Start("bash", new[] { Repo + "/stubs/serve.sh", Dir, "18931", Version });
+    using var http = new HttpClient();
+    for (int i = 0; ; i++) {
+      try { http.GetStringAsync(Url + "/small/version.txt").Wait(); return; }
+      catch when (i < 200) { Thread.Sleep(300); }
+    }
+  }
+
+  public void Dispose() { nginx.Kill(); }
+}
+
+// Each test runs the built Bootstrap.exe under Mono as a user would, in a HOME of its own.
+public sealed class JobTests : IClassFixture<Servers>, IDisposable {
+  const string Dead = "http://127.0.0.1:1", Small = Servers.Url + "/small", Big = Servers.Url + "/big", NoPack = Servers.Url + "/nopack";
+  readonly Servers servers;
+  readonly string home = Directory.CreateTempSubdirectory("tormenix-home").FullName;
+  readonly List<Process> started = new();
+  string Data => home + "/.local/share/TORMENIX";
+  string Launcher => Data + "/launcher/TormenixLauncher";
+  string VersionFile => Data + "/launcher/.version";
+  string Record => home + "/javaw-started.txt";
+
+  public JobTests(Servers servers) { this.servers = servers; Directory.CreateDirectory(home + "/tmp"); }
+
+  public void Dispose() {
+    foreach (var p in started) if (!p.HasExited) p.Kill(true);
+  }
+
+  Process Start(params string[] chain) {
+    var info = new ProcessStartInfo("mono", Servers.Repo + "/src/bin/Debug/net48/Bootstrap.exe");
+    info.Environment["HOME"] = home;
+    info.Environment["TMPDIR"] = home + "/tmp";
+    info.Environment["MONO_IOMAP"] = "all";
+    info.Environment["TORMENIX_SERVERS"] = string.Join(" ", chain);
+    info.Environment.Remove("XDG_DATA_HOME");
+    var p = Process.Start(info);
+    started.Add(p);
+    return p;
+  }
+
+  void Run(params string[] chain) => Assert.True(Start(chain).WaitForExit(60000));
+
+  string ReadRecord() {
+    for (int i = 0; i < 100 && !File.Exists(Record); i++) Thread.Sleep(200);
+    string text = File.ReadAllText(Record);
+    File.Delete(Record);
+    return text;
+  }
+
+  // Waits for the program's windows (a message box is the newest), presses its button, and sees the program end.
+  void PressMessageBox(Process p, int windows) {
+    string[] ids = { };
+    for (int i = 0; i < 100 && ids.Length < windows; i++) {
+      Thread.Sleep(300);
+      var search = Process.Start(new ProcessStartInfo("xdotool", "search --name TORMENIX") { RedirectStandardOutput = true });
+      ids = search.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+    }
+    Assert.Equal(windows, ids.Length);
+    Process.Start("xdotool", "key --window " + ids.Last() + " Return").WaitForExit();
+    Assert.True(p.WaitForExit(30000));
+  }
+
+  [Fact]
+  public void VersionCheckSkipsServerThatDoesNotAnswer() {
+    Run(Dead, Small);
+    Assert.Equal(Servers.Version, File.ReadAllText(VersionFile));
+  }
+
+  [Fact]
+  public void FirstInstallUnpacksRecordsVersionAndStartsLauncher() {
+    Run(Small);
+    Assert.True(File.Exists(home + "/.minecraft/assets/indexes/tormenix.json"));
+    Assert.True(File.Exists(Data + "/versions/tormenix/tormenix.json"));
+    Assert.False(Directory.Exists(Data + "/assets"));
+    Assert.Equal(Servers.Version, File.ReadAllText(VersionFile));
+    Assert.Empty(Directory.GetFiles(home + "/tmp"));
+    Assert.Equal(Launcher + "\n--add-modules javafx.controls,javafx.graphics,javafx.base -cp " + Launcher
+      + "/app/tormenix-launcher.jar TormenixLauncher\n", ReadRecord());
+  }
+
+  [Fact]
+  public void UpToDateStartsLauncherWithoutDownload() {
+    Run(Small);
+    ReadRecord();
+    File.WriteAllText(Launcher + "/kept.txt", "");
+    Run(Small);
+    Assert.Contains("TormenixLauncher", ReadRecord());
+    Assert.True(File.Exists(Launcher + "/kept.txt"));
+  }
+
+  [Fact]
+  public void MissingRuntimeShowsMessageAndStartsNothing() {
+    Run(Small);
+    ReadRecord();
+    File.Delete(Launcher + "/runtime/bin/javaw.exe");
+    PressMessageBox(Start(Small), 1);
+    Assert.False(File.Exists(Record));
+  }
+
+  [Fact]
+  public void UpdateReplacesLauncherAndRecordsNewVersion() {
+    Run(Small);
+    File.WriteAllText(Launcher + "/old-only.txt", "");
+    File.WriteAllText(VersionFile, "4");
+    Run(Small);
+    Assert.False(File.Exists(Launcher + "/old-only.txt"));
+    Assert.Equal(Servers.Version, File.ReadAllText(VersionFile));
+  }
+
+  [Fact]
+  public void LargePackArrivesInRangedPartsAndUnpacksWhole() {
+    Run(Big);
+    Assert.Equal(8, File.ReadLines(servers.Dir + "/access.log").Count(l => l.Contains("/big/tormenix-core.zip HTTP/1.1\" 206 ")));
+    Assert.Equal(File.ReadAllBytes(servers.Dir + "/pack/assets/objects/big.bin"), File.ReadAllBytes(home + "/.minecraft/assets/objects/big.bin"));
+  }
+
+  [Fact]
+  public void DownloadFallsOverToNextServer() {
+    Run(NoPack, Small);
+    Assert.True(File.Exists(Launcher + "/app/tormenix-launcher.jar"));
+    Assert.Equal(Servers.Version, File.ReadAllText(VersionFile));
+  }
+
+  [Fact]
+  public void NoServerWithPackShowsFailureAndInstallsNothing() {
+    PressMessageBox(Start(NoPack), 2);
+    Assert.False(Directory.Exists(Data + "/launcher"));
+  }
+}
