@@ -121,7 +121,9 @@ public sealed class JobTests : IClassFixture<Servers>, IDisposable {
   [Fact]
   public void LargePackArrivesInRangedPartsAndUnpacksWhole() {
     Run(Big);
-    Assert.Equal(8, File.ReadLines(servers.Dir + "/access.log").Count(l => l.Contains("/big/tormenix-core.zip HTTP/1.1\" 206 ")));
+    var fetches = File.ReadLines(servers.Dir + "/access.log").Where(l => l.Contains("/big/tormenix-core.zip")).ToList();
+    Assert.Equal(8, fetches.Count(l => l.Contains("HTTP/1.1\" 206 ")));
+    Assert.Equal(9, fetches.Count);
     Assert.Equal(File.ReadAllBytes(servers.Dir + "/pack/assets/objects/big.bin"), File.ReadAllBytes(home + "/.minecraft/assets/objects/big.bin"));
   }
 
