@@ -13,7 +13,7 @@ class Bootstrap : Form {
   const string IP_FALLBACK = "http://203.0.113.10";
   const string OSS = "https://packs-mirror.example";
   const string VERSION = "24";
-  static string[] ServerChain = Environment.GetEnvironmentVariable("TORMENIX_SERVERS") != null ? Environment.GetEnvironmentVariable("TORMENIX_SERVERS").Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries) : new string[] { OSS, IP_FALLBACK, SERVER };
+  static string[] ServerChain = (Environment.GetEnvironmentVariable("TORMENIX_SERVERS") ?? OSS + " " + IP_FALLBACK + " " + SERVER).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
   static string ActiveServer = ServerChain[0];
   static string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TORMENIX");
   ProgressBar bar;

@@ -23,7 +23,6 @@ cat > "$dir"/nginx.conf <<CONF
 daemon off;
 master_process off;
 pid $dir/nginx.pid;
-error_log $dir/error.log;
 events {}
 http {
   access_log $dir/access.log;
