@@ -3,13 +3,13 @@ using Xunit;
 
 // Starts the pack servers' stand-in (stubs/serve.sh) once for all the tests.
 public sealed class Servers : IDisposable {
-  public const string Url = "http://127.0.0.1:18931", Version = "5";
+  public const string Port = "18931", Url = "http://127.0.0.1:" + Port, Version = "5";
   public static readonly string Repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
   public readonly string Dir = Directory.CreateTempSubdirectory("tormenix-packs").FullName;
   readonly Process nginx;
 
   public Servers() {
-    nginx = Process.Start("bash", new[] { Repo + "/stubs/serve.sh", Dir, "18931", Version });
+    nginx = Process.Start("bash", new[] { Repo + "/stubs/serve.sh", Dir, Port, Version });
     using var http = new HttpClient();
     for (int i = 0; ; i++) {
       try { http.GetStringAsync(Url + "/small/version.txt").Wait(); return; }
@@ -17,21 +17,29 @@ public sealed class Servers : IDisposable {
     }
   }
 
-  public void Dispose() { nginx.Kill(); }
+  public void Dispose() {
+    nginx.Kill();
+    nginx.WaitForExit();
+    Directory.Delete(Dir, true);
+  }
 }
 
 // Each test runs the built Bootstrap.exe under Mono as a user would, in a HOME of its own.
 public sealed class JobTests : IClassFixture<Servers>, IDisposable {
   const string Dead = "http://127.0.0.1:1", Small = Servers.Url + "/small", Big = Servers.Url + "/big", NoPack = Servers.Url + "/nopack";
   readonly Servers servers;
-  readonly string home = Directory.CreateTempSubdirectory("tormenix-home").FullName;
+  readonly string home;
   readonly List<Process> started = new();
   string Data => home + "/.local/share/TORMENIX";
   string Launcher => Data + "/launcher/TormenixLauncher";
   string VersionFile => Data + "/launcher/.version";
   string Record => home + "/javaw-started.txt";
 
-  public JobTests(Servers servers) { this.servers = servers; Directory.CreateDirectory(home + "/tmp"); }
+  public JobTests(Servers servers) {
+    this.servers = servers;
+    home = servers.Dir + "/home-" + Guid.NewGuid();
+    Directory.CreateDirectory(home + "/tmp");
+  }
 
   public void Dispose() {
     foreach (var p in started) if (!p.HasExited) p.Kill(true);
@@ -51,11 +59,16 @@ public sealed class JobTests : IClassFixture<Servers>, IDisposable {
 
   void Run(params string[] chain) => Assert.True(Start(chain).WaitForExit(60000));
 
-  string ReadRecord() {
-    for (int i = 0; i < 100 && !File.Exists(Record); i++) Thread.Sleep(200);
-    string text = File.ReadAllText(Record);
+  // Waits for the runtime stand-in's record (the program does not wait for its start), checks it and clears it.
+  void AssertLauncherStarted() {
+    string text = "";
+    for (int i = 0; i < 100 && !text.EndsWith("\n"); i++) {
+      Thread.Sleep(200);
+      if (File.Exists(Record)) text = File.ReadAllText(Record);
+    }
+    Assert.Equal(Launcher + "\n--add-modules javafx.controls,javafx.graphics,javafx.base -cp " + Launcher
+      + "/app/tormenix-launcher.jar TormenixLauncher\n", text);
     File.Delete(Record);
-    return text;
   }
 
   // Waits for the program's windows (a message box is the newest), presses its button, and sees the program end.
@@ -75,6 +88,7 @@ public sealed class JobTests : IClassFixture<Servers>, IDisposable {
   public void VersionCheckSkipsServerThatDoesNotAnswer() {
     Run(Dead, Small);
     Assert.Equal(Servers.Version, File.ReadAllText(VersionFile));
+    AssertLauncherStarted();
   }
 
   [Fact]
@@ -85,24 +99,23 @@ public sealed class JobTests : IClassFixture<Servers>, IDisposable {
     Assert.False(Directory.Exists(Data + "/assets"));
     Assert.Equal(Servers.Version, File.ReadAllText(VersionFile));
     Assert.Empty(Directory.GetFiles(home + "/tmp"));
-    Assert.Equal(Launcher + "\n--add-modules javafx.controls,javafx.graphics,javafx.base -cp " + Launcher
-      + "/app/tormenix-launcher.jar TormenixLauncher\n", ReadRecord());
+    AssertLauncherStarted();
   }
 
   [Fact]
   public void UpToDateStartsLauncherWithoutDownload() {
     Run(Small);
-    ReadRecord();
+    AssertLauncherStarted();
     File.WriteAllText(Launcher + "/kept.txt", "");
     Run(Small);
-    Assert.Contains("TormenixLauncher", ReadRecord());
+    AssertLauncherStarted();
     Assert.True(File.Exists(Launcher + "/kept.txt"));
   }
 
   [Fact]
   public void MissingRuntimeShowsMessageAndStartsNothing() {
     Run(Small);
-    ReadRecord();
+    AssertLauncherStarted();
     File.Delete(Launcher + "/runtime/bin/javaw.exe");
     PressMessageBox(Start(Small), 1);
     Assert.False(File.Exists(Record));
@@ -111,11 +124,13 @@ public sealed class JobTests : IClassFixture<Servers>, IDisposable {
   [Fact]
   public void UpdateReplacesLauncherAndRecordsNewVersion() {
     Run(Small);
+    AssertLauncherStarted();
     File.WriteAllText(Launcher + "/old-only.txt", "");
     File.WriteAllText(VersionFile, "4");
     Run(Small);
     Assert.False(File.Exists(Launcher + "/old-only.txt"));
     Assert.Equal(Servers.Version, File.ReadAllText(VersionFile));
+    AssertLauncherStarted();
   }
 
   [Fact]
@@ -125,6 +140,7 @@ public sealed class JobTests : IClassFixture<Servers>, IDisposable {
     Assert.Equal(8, fetches.Count(l => l.Contains("HTTP/1.1\" 206 ")));
     Assert.Equal(9, fetches.Count);
     Assert.Equal(File.ReadAllBytes(servers.Dir + "/pack/assets/objects/big.bin"), File.ReadAllBytes(home + "/.minecraft/assets/objects/big.bin"));
+    AssertLauncherStarted();
   }
 
   [Fact]
@@ -132,6 +148,7 @@ public sealed class JobTests : IClassFixture<Servers>, IDisposable {
     Run(NoPack, Small);
     Assert.True(File.Exists(Launcher + "/app/tormenix-launcher.jar"));
     Assert.Equal(Servers.Version, File.ReadAllText(VersionFile));
+    AssertLauncherStarted();
   }
 
   [Fact]
