@@ -161,7 +161,8 @@ class Bootstrap : Form {
           if (string.IsNullOrEmpty(entry.Name)) continue;
           string rel = entry.FullName.Replace('/', '\\');
           string baseDir = rel.StartsWith("assets\\", StringComparison.OrdinalIgnoreCase) ? mcdir : Root;
-          string dest = Path.Combine(baseDir, rel);
+          string dest = Path.GetFullPath(Path.Combine(baseDir, rel));
+          if (!dest.StartsWith(Path.GetFullPath(baseDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new Exception("安装包内文件路径无效: " + entry.FullName);
           Directory.CreateDirectory(Path.GetDirectoryName(dest));
           entry.ExtractToFile(dest, true);
         }

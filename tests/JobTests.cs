@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using Xunit;
 
 // Starts the pack servers' stand-in (stubs/serve.sh) once for all the tests.
@@ -149,6 +150,16 @@ public sealed class JobTests : IClassFixture<Servers>, IDisposable {
     Assert.True(File.Exists(Launcher + "/app/tormenix-launcher.jar"));
     Assert.Equal(Servers.Version, File.ReadAllText(VersionFile));
     AssertLauncherStarted();
+  }
+
+  [Fact]
+  public void PackEntryOutsideItsFolderIsRefused() {
+    Directory.CreateDirectory(servers.Dir + "/outside");
+    File.WriteAllText(servers.Dir + "/outside/version.txt", Servers.Version);
+    using (var zip = ZipFile.Open(servers.Dir + "/outside/tormenix-core.zip", ZipArchiveMode.Create))
+      zip.CreateEntry("../escaped.txt");
+    PressMessageBox(Start(Servers.Url + "/outside"), 2);
+    Assert.False(File.Exists(home + "/.local/share/escaped.txt"));
   }
 
   [Fact]
