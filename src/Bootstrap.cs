@@ -79,8 +79,11 @@ class Bootstrap : Form {
         string ar = r.Headers["Accept-Ranges"];
         r.Close();
         if (total > 4*1024*1024 && ar != null && ar.Contains("bytes")) {
-          FastDownload(ActiveServer + "/tormenix-core.zip", Path.Combine(Path.GetTempPath(), "tormenix-core.zip"), total);
-          AfterDownload();
+          new Thread(delegate() {
+            try { FastDownload(ActiveServer + "/tormenix-core.zip", Path.Combine(Path.GetTempPath(), "tormenix-core.zip"), total); }
+            catch { Invoke((MethodInvoker)SlowDownload); return; }
+            Invoke((MethodInvoker)delegate { try { AfterDownload(); } catch (Exception ex) { MessageBox.Show("安装失败: " + ex.Message, "TORMENIX"); Close(); } });
+          }){IsBackground = true}.Start();
           return;
         }
       }
@@ -89,7 +92,7 @@ class Bootstrap : Form {
   }
 
   void FastDownload(string url, string file, long total) {
-    status.Text = "加速下载中（8 线程）...";
+    Invoke((MethodInvoker)delegate { status.Text = "加速下载中（8 线程）..."; });
     long doneReady = 0; int parts = 8; Exception err = null;
     Thread[] ts = new Thread[parts];
     long piece = total / parts;
@@ -122,8 +125,7 @@ class Bootstrap : Form {
       Thread.Sleep(400);
       long d = Interlocked.Read(ref doneReady);
       int pct = (int)Math.Min(99, d * 100 / Math.Max(1, total));
-      bar.Value = pct;
-      try { Invoke((MethodInvoker)delegate { status.Text = "加速下载中 " + (d/1048576) + " / " + (total/1048576) + " MB"; }); } catch {}
+      try { Invoke((MethodInvoker)delegate { bar.Value = pct; status.Text = "加速下载中 " + (d/1048576) + " / " + (total/1048576) + " MB"; }); } catch {}
     }
     if (err != null) throw err;
   }

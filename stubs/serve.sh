@@ -2,7 +2,7 @@
 # Stand-in for the pack servers: lays out three servers under DIR and serves them
 # with nginx on 127.0.0.1:PORT, in the foreground, until it is stopped.
 #   /small   version.txt and a pack under 4 MB (one stream)
-#   /big     version.txt and a pack over 4 MB (8 ranged parts)
+#   /big     version.txt and a pack over 4 MB (8 ranged parts), sent at 500 KB/s a request
 #   /nopack  version.txt and no pack (the download falls over to the next server)
 # Usage: stubs/serve.sh DIR [PORT] [VERSION]; DIR/access.log logs every request.
 set -e
@@ -26,7 +26,7 @@ pid $dir/nginx.pid;
 events {}
 http {
   access_log $dir/access.log;
-  server { listen 127.0.0.1:$port; root $dir; }
+  server { listen 127.0.0.1:$port; root $dir; location /big/ { limit_rate 500k; } }
 }
 CONF
 exec nginx -e "$dir"/error.log -p "$dir" -c "$dir"/nginx.conf

@@ -72,16 +72,23 @@ public sealed class JobTests : IClassFixture<Servers>, IDisposable {
     File.Delete(Record);
   }
 
-  // Waits for the program's windows (a message box is the newest), presses its button, and sees the program end.
-  void PressMessageBox(Process p, int windows) {
+  static string Output(string file, string args) =>
+    Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true })!.StandardOutput.ReadToEnd();
+
+  // Waits for the program's windows and gives their ids, the newest (a message box) last.
+  static string[] Windows(int count) {
     string[] ids = { };
-    for (int i = 0; i < 100 && ids.Length < windows; i++) {
+    for (int i = 0; i < 100 && ids.Length < count; i++) {
       Thread.Sleep(300);
-      var search = Process.Start(new ProcessStartInfo("xdotool", "search --name TORMENIX") { RedirectStandardOutput = true });
-      ids = search.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+      ids = Output("xdotool", "search --name TORMENIX").Split('\n', StringSplitOptions.RemoveEmptyEntries);
     }
-    Assert.Equal(windows, ids.Length);
-    Process.Start("xdotool", "key --window " + ids.Last() + " Return").WaitForExit();
+    Assert.Equal(count, ids.Length);
+    return ids;
+  }
+
+  // Presses the message box's button and sees the program end.
+  static void PressMessageBox(Process p, int windows) {
+    Process.Start("xdotool", "key --window " + Windows(windows).Last() + " Return").WaitForExit();
     Assert.True(p.WaitForExit(30000));
   }
 
@@ -136,7 +143,12 @@ public sealed class JobTests : IClassFixture<Servers>, IDisposable {
 
   [Fact]
   public void LargePackArrivesInRangedPartsAndUnpacksWhole() {
-    Run(Big);
+    var p = Start(Big);
+    // While the parts arrive (slowed by the stand-in), the window is painted: its text area is not left black.
+    var geometry = Output("xdotool", "getwindowgeometry --shell " + Windows(1)[0]).Split('\n', '=');
+    Thread.Sleep(1000);
+    Assert.DoesNotContain("#000000", Output("import", $"-window root -crop 1x1+{int.Parse(geometry[3]) + 170}+{int.Parse(geometry[5]) + 10} txt:-"));
+    Assert.True(p.WaitForExit(60000));
     var fetches = File.ReadLines(servers.Dir + "/access.log").Where(l => l.Contains("/big/tormenix-core.zip")).ToList();
     Assert.Equal(8, fetches.Count(l => l.Contains("HTTP/1.1\" 206 ")));
     Assert.Equal(9, fetches.Count);
