@@ -35,7 +35,7 @@ class Bootstrap : Form {
           if (e.Error == null && e.Result != null) tmp = e.Result.Trim();
         };
         var task2 = wc2.DownloadStringTaskAsync(s + "/version.txt");
-        task2.Wait(10000);
+        if (!task2.Wait(10000)) wc2.CancelAsync();
         if (tmp != null && tmp.Length > 0) { latest = tmp; ActiveServer = s; break; }
       } catch {}
     }
@@ -93,6 +93,7 @@ class Bootstrap : Form {
 
   void FastDownload(string url, string file, long total) {
     Invoke((MethodInvoker)delegate { status.Text = "加速下载中（8 线程）..."; });
+    File.Delete(file);
     long doneReady = 0; int parts = 8; Exception err = null;
     Thread[] ts = new Thread[parts];
     long piece = total / parts;
@@ -102,6 +103,7 @@ class Bootstrap : Form {
         try {
           using (var f = new FileStream(file, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write)) {
             for (int attempt = 0; attempt < 3; attempt++) {
+              long cur = start;
               try {
                 var req = (HttpWebRequest)WebRequest.Create(url);
                 req.Proxy = null;
@@ -109,12 +111,12 @@ class Bootstrap : Form {
                 using (WebResponse r = req.GetResponse())
                 using (Stream s = r.GetResponseStream()) {
                   f.Seek(start, SeekOrigin.Begin);
-                  byte[] buf = new byte[65536]; long cur = start; int n;
+                  byte[] buf = new byte[65536]; int n;
                   while ((n = s.Read(buf, 0, buf.Length)) > 0) { f.Write(buf, 0, n); cur += n; Interlocked.Add(ref doneReady, n); }
                   if (cur != end + 1) throw new IOException("part short");
                   return;
                 }
-              } catch (Exception) { if (attempt == 2) throw; Thread.Sleep(1200); }
+              } catch (Exception) { Interlocked.Add(ref doneReady, start - cur); if (attempt == 2) throw; Thread.Sleep(1200); }
             }
           }
         } catch (Exception ex) { lock (this) { if (err == null) err = ex; } }
