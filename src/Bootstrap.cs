@@ -42,7 +42,7 @@ class Bootstrap : Form {
     string installed = null;
     try { if (File.Exists(VerFile())) installed = File.ReadAllText(VerFile()).Trim(); } catch {}
     bool needUpdate = latest != null && latest.Length > 0 && installed != null && latest != installed;
-    bool first = !File.Exists(LauncherExe());
+    bool first = !File.Exists(LauncherJar());
     LatestVersion = latest;
     if (needUpdate || first) {
       Application.EnableVisualStyles();
@@ -52,7 +52,7 @@ class Bootstrap : Form {
     }
   }
 
-  static string LauncherExe() { return Path.Combine(new string[]{Root,"launcher","TormenixLauncher","app","tormenix-launcher.jar"}); }
+  static string LauncherJar() { return Path.Combine(new string[]{Root,"launcher","TormenixLauncher","app","tormenix-launcher.jar"}); }
   static string VerFile() { return Path.Combine(Root, "launcher", ".version"); }
 
   Bootstrap() {
@@ -62,7 +62,7 @@ class Bootstrap : Form {
     StartPosition = FormStartPosition.CenterScreen;
     ClientSize = new Size(340, 110);
     Icon = SystemIcons.Application;
-    bool first = !File.Exists(LauncherExe());
+    bool first = !File.Exists(LauncherJar());
     status = new Label{Text = first ? "首次使用，正在下载运行环境..." : "正在更新，请稍候...", AutoSize=false,Dock=DockStyle.Top,Height=56,
       TextAlign=ContentAlignment.MiddleCenter,Font=new Font("Microsoft YaHei",10F)};
     bar = new ProgressBar{Dock=DockStyle.Bottom,Height=24,Minimum=0,Maximum=100};
