@@ -28,15 +28,15 @@ class Bootstrap : Form {
     string latest = null;
     foreach (string s in ServerChain) {
       try {
-        string tmp = null;
-        var wc2 = new WebClient();
-        wc2.Proxy = null;
-        wc2.DownloadStringCompleted += delegate(object sender, DownloadStringCompletedEventArgs e) {
-          if (e.Error == null && e.Result != null) tmp = e.Result.Trim();
+        string answer = null;
+        var wc = new WebClient();
+        wc.Proxy = null;
+        wc.DownloadStringCompleted += delegate(object sender, DownloadStringCompletedEventArgs e) {
+          if (e.Error == null && e.Result != null) answer = e.Result.Trim();
         };
-        var task2 = wc2.DownloadStringTaskAsync(s + "/version.txt");
-        if (!task2.Wait(10000)) wc2.CancelAsync();
-        if (tmp != null && tmp.Length > 0) { latest = tmp; ActiveServer = s; break; }
+        var task = wc.DownloadStringTaskAsync(s + "/version.txt");
+        if (!task.Wait(10000)) wc.CancelAsync();
+        if (answer != null && answer.Length > 0) { latest = answer; ActiveServer = s; break; }
       } catch {}
     }
     string installed = null;
