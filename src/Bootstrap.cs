@@ -94,7 +94,7 @@ class Bootstrap : Form {
   void FastDownload(string url, string file, long total) {
     Invoke((MethodInvoker)delegate { status.Text = "加速下载中（8 线程）..."; });
     File.Delete(file);
-    long doneReady = 0; int parts = 8; Exception err = null;
+    long received = 0; int parts = 8; Exception err = null;
     Thread[] ts = new Thread[parts];
     long piece = total / parts;
     for (int i = 0; i < parts; i++) {
@@ -112,11 +112,11 @@ class Bootstrap : Form {
                 using (Stream s = r.GetResponseStream()) {
                   f.Seek(start, SeekOrigin.Begin);
                   byte[] buf = new byte[65536]; int n;
-                  while ((n = s.Read(buf, 0, buf.Length)) > 0) { f.Write(buf, 0, n); cur += n; Interlocked.Add(ref doneReady, n); }
+                  while ((n = s.Read(buf, 0, buf.Length)) > 0) { f.Write(buf, 0, n); cur += n; Interlocked.Add(ref received, n); }
                   if (cur != end + 1) throw new IOException("part short");
                   return;
                 }
-              } catch (Exception) { Interlocked.Add(ref doneReady, start - cur); if (attempt == 2) throw; Thread.Sleep(1200); }
+              } catch (Exception) { Interlocked.Add(ref received, start - cur); if (attempt == 2) throw; Thread.Sleep(1200); }
             }
           }
         } catch (Exception ex) { lock (this) { if (err == null) err = ex; } }
@@ -125,7 +125,7 @@ class Bootstrap : Form {
     }
     while (Array.Exists<Thread>(ts, delegate(Thread t) { return t.IsAlive; })) {
       Thread.Sleep(400);
-      long d = Interlocked.Read(ref doneReady);
+      long d = Interlocked.Read(ref received);
       int pct = (int)Math.Min(99, d * 100 / Math.Max(1, total));
       try { Invoke((MethodInvoker)delegate { bar.Value = pct; status.Text = "加速下载中 " + (d/1048576) + " / " + (total/1048576) + " MB"; }); } catch {}
     }
@@ -139,9 +139,9 @@ class Bootstrap : Form {
     wc.DownloadFileCompleted += delegate(object s, AsyncCompletedEventArgs e) {
       try {
         if (e.Error != null) {
-          for (int _sl = 0; _sl < ServerChain.Length; _sl++) {
-            if (ServerChain[_sl] == ActiveServer) {
-              if (_sl + 1 < ServerChain.Length) { ActiveServer = ServerChain[_sl+1]; status.Text = "线路不通，自动切换下载源..."; wc.DownloadFileAsync(new Uri(ActiveServer + "/tormenix-core.zip"), Path.Combine(Path.GetTempPath(), "tormenix-core.zip")); return; }
+          for (int i = 0; i < ServerChain.Length; i++) {
+            if (ServerChain[i] == ActiveServer) {
+              if (i + 1 < ServerChain.Length) { ActiveServer = ServerChain[i+1]; status.Text = "线路不通，自动切换下载源..."; wc.DownloadFileAsync(new Uri(ActiveServer + "/tormenix-core.zip"), Path.Combine(Path.GetTempPath(), "tormenix-core.zip")); return; }
               break;
             }
           }
