@@ -72,7 +72,7 @@ class Bootstrap : Form {
 
   void Download() {
     try {
-      var head = (HttpWebRequest)WebRequest.Create(ActiveServer + "/tormenix-core.zip");
+      var head = WebRequest.Create(ActiveServer + "/tormenix-core.zip");
       head.Proxy = null; head.Method = "GET";
       using (WebResponse r = head.GetResponse()) {
         long total = r.ContentLength;
@@ -98,7 +98,7 @@ class Bootstrap : Form {
     Thread[] ts = new Thread[parts];
     long piece = total / parts;
     for (int i = 0; i < parts; i++) {
-      long start = (long)i * piece, end = (i == parts - 1) ? total - 1 : start + piece - 1;
+      long start = i * piece, end = (i == parts - 1) ? total - 1 : start + piece - 1;
       ts[i] = new Thread(delegate() {
         try {
           using (var f = new FileStream(file, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write)) {
